@@ -3,6 +3,7 @@ namespace Proxy.Mono.Transport.MsgServer
 	using Proxy.Mono.Transport.PrxNetClient;
 	using Proxy.Mono.Transport.PrxNetClient.Asf;
 	using Proxy.Mono.Utility;
+	using FormattedData = Proxy.Mono.Utility.FormattedData;
 	using Proxy.Mono.Utility.PrxCom;
 	using System;
 	using System.Text;

@@ -3,6 +3,7 @@ namespace Proxy.Mono.Transport.MsgServer
 	using Proxy.Mono.Transport.PrxNetClient;
 	using Proxy.Mono.Transport.PrxNetClient.Asf;
 	using Proxy.Mono.Utility;
+	using FormattedData = Proxy.Mono.Utility.FormattedData;
 	using System;
 	using System.Text;
 	using System.IO;
