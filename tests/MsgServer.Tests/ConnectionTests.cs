@@ -22,13 +22,20 @@ namespace MsgServer.Tests
         }
 
         [Fact]
-        public async Task ConnectFailsWhereNothingListens()
+        public async Task ConnectFailsWhereNothingListensAnyMore()
         {
+            var listener = new MessageServerListener();
+            int port = Loopback.FreePort();
+            Assert.Equal(0, listener.Listen(TransportProtocols.TCP, port, Loopback.Application));
+            listener.Stop();
             var client = new MessageServer();
+            bool progressed = false;
             var failed = new TaskCompletionSource<Exception>(TaskCreationOptions.RunContinuationsAsynchronously);
+            client.ConnectionProgress += (s, e) => progressed = true;
             client.ConnectFailed += (s, e) => failed.TrySetResult(e.Exception);
-            client.Connect("TCP", Loopback.FreePort(), Loopback.Application, "localhost", default, "", "", "", default, default, 1);
+            client.Connect("TCP", port, Loopback.Application, "localhost", default, "", "", "", default, default, 1);
             Assert.NotNull(await Loopback.Within(failed.Task));
+            Assert.True(progressed);
             client.Disconnect();
         }
 

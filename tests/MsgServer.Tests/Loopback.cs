@@ -61,8 +61,8 @@ namespace MsgServer.Tests
 
         public void Dispose()
         {
+            // the server's end stops by itself when it sees the client go
             Client.Disconnect();
-            Server?.Disconnect();
             Listener.Stop();
         }
     }

@@ -885,6 +885,7 @@ namespace Proxy.Mono.Transport.MsgServer
 		{
 			Log.WriteDebug(0x8000UL, "OnAppBeginReading called.");
 			incomingStream = application.IncomingStream;
+			outgoingStream = application.OutgoingStream;
 
 			Log.WriteDebug(0x8000UL, "OnAppBeginReading setting m_BeginReading");
 			m_BeginReading.Set();
