@@ -115,6 +115,7 @@ namespace Proxy.Mono.Transport.MsgServer
             m_CurrentRecordSet = null;
             m_TableCB = callback;
             await ExecRequest(Const.MSG_DB_QUERY);
+            m_TableCB = null;
             RecordSet recordset = this.m_CurrentRecordSet;
             m_CurrentRecordSet = null;
             return recordset;
@@ -231,7 +232,7 @@ namespace Proxy.Mono.Transport.MsgServer
                     break;
 
             }
-            Log.WriteInfo(DebugCategory.Message, "RemoteTable({0})::IssueRequest nRequest=0x{1:X} nID={2} (0x{3}) {4}",
+            Log.WriteInfo(DebugCategory.Message, "RemoteTable({0})::IssueRequest nRequest=0x{1:X} nID={2} (0x{3:X}) {4}",
                          m_Dataset, m_Request, nID, nID, HRESULT.FAILED(nResult) ? "FAILED" : "SUCCESS");
 
             return nResult;

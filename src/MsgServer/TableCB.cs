@@ -116,7 +116,7 @@ namespace Proxy.Mono.Transport.MsgServer
             }
             m_nRows++;
 
-            long dwNow = DateTime.Now.Ticks;
+            long dwNow = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
             if (dwNow - m_dwLastNotify >= DB_NOTIFY_ROW_INTERVAL)
             {
                 m_dwLastNotify = dwNow;
@@ -159,6 +159,7 @@ namespace Proxy.Mono.Transport.MsgServer
                     catch (Exception e)
                     {
                         Log.WriteError("StreamDataHandler.OnRow caught exception {0}", e);
+                        m_hrLastResult = e.HResult;
                     }
                     break;
                 }
@@ -166,7 +167,7 @@ namespace Proxy.Mono.Transport.MsgServer
             Log.WriteInfo(DebugCategory.Message, "StreamDataHandler.OnRow record {0} contains {1} bytes", m_nRows, lgth);
             m_nRows++;
 
-            long dwNow = DateTime.Now.Ticks;
+            long dwNow = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
             if (dwNow - m_dwLastNotify >= DB_NOTIFY_ROW_INTERVAL)
             {
                 m_dwLastNotify = dwNow;

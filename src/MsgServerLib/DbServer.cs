@@ -54,6 +54,7 @@ namespace Proxy.Mono.Transport.MsgServer
                         }
                     }
                     Log.WriteInfo(0x10000UL, "Request() MSG_DB_DATASET database({0}) table({1})", m_sDatabase, m_sTable);
+                    result = S_OK;
                     break;
                 case 0x10000: // MSG_DB_QUERY
                 case 0x10009: // MSG_DB_QUERYEX, query database with specified criteria
@@ -94,6 +95,7 @@ namespace Proxy.Mono.Transport.MsgServer
                 case 0x10002: // MSG_DB_FLAGS
                     m_nFlags = request.Reader.ReadUInt32();
                     Log.WriteInfo("Request() MSG_DB_FLAGS, flags({0:X})", m_nFlags);
+                    result = S_OK;
                     break;
                 case 0x10003: // MSG_DB_SET
                     // Set record in database

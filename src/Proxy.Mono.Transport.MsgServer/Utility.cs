@@ -71,11 +71,11 @@ namespace Proxy.Mono.Transport.MsgServer
 				}
 				if(record.GetField((uint)CertErrorSchemaID.CERTERROR_NOTBEFORE, out inStr))
 				{
-					cert.NotBefore = DateTime.Parse(inStr);
+					cert.NotBefore = DateTime.Parse(inStr, CultureInfo.InvariantCulture);
 				}
 				if(record.GetField((uint)CertErrorSchemaID.CERTERROR_NOTAFTER, out inStr))
 				{
-					cert.NotAfter = DateTime.Parse(inStr);
+					cert.NotAfter = DateTime.Parse(inStr, CultureInfo.InvariantCulture);
 				}
 				byte[] inData;
 				if(record.GetField((uint)CertErrorSchemaID.CERTERROR_DATA, out inData))

@@ -94,6 +94,28 @@ namespace MsgServer.Tests
         }
 
         [Fact]
+        public async Task ClientConnectsAgainAfterDisconnect()
+        {
+            using (var loopback = await Loopback.ConnectAsync())
+            {
+                loopback.Rpc.RegisterServer(Const.MSG_SLOT_RPC, new RpcHandler());
+                loopback.Client.Disconnect();
+                var clientUp = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+                loopback.Client.ConnectSucceeded += (s, e) => clientUp.TrySetResult(true);
+                loopback.Client.Connect("TCP", loopback.Port, Loopback.Application, "localhost", default, "", "", "", default, default, 1);
+                await Loopback.Within(clientUp.Task);
+                Assert.Equal(0, await Loopback.Within(new RpcClient(loopback.Client, 5).InvokeAsync()));
+
+                // and the new connection ends as the first one would
+                var disconnected = new TaskCompletionSource<int>(TaskCreationOptions.RunContinuationsAsynchronously);
+                loopback.Client.Disconnected += (s, e) => disconnected.TrySetResult(e.HResult);
+                loopback.Server.Disconnect();
+                await Loopback.Within(disconnected.Task);
+                Assert.Equal(PrxNetClientDef.E_NET_TRANSPORT_NOT_CONNECTED, await Loopback.Within(new RpcClient(loopback.Client, 5).InvokeAsync()));
+            }
+        }
+
+        [Fact]
         public async Task DisconnectEndsThePeer()
         {
             using (var loopback = await Loopback.ConnectAsync())

@@ -20,6 +20,7 @@ namespace MsgServer.Tests
         public readonly RpcDirectory Rpc = new RpcDirectory();
         public readonly DbDirectory Db = new DbDirectory();
         public MessageServer Server;
+        public int Port;
 
         public static int FreePort()
         {
@@ -49,7 +50,7 @@ namespace MsgServer.Tests
                 server.ConnectSucceeded += (s, e) => serverUp.TrySetResult(true);
                 loopback.Server = server;
             };
-            int port = FreePort();
+            int port = loopback.Port = FreePort();
             Assert.Equal(0, loopback.Listener.Listen(TransportProtocols.TCP, port, Application));
             loopback.Client.ProtocolVersionForV2Headers = protocolVersionForV2Headers;
             loopback.Client.ConnectSucceeded += (s, e) => clientUp.TrySetResult(true);

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Threading.Tasks;
 using Proxy.Mono.Transport.MsgServer;
@@ -30,7 +31,17 @@ namespace MsgServer.Tests
         {
             Utility.GetCertErrorInfo(CertError(8), out Record record);
             var copy = new ProxyCertError { Cert = new ProxyEncodedCert() };
-            Utility.SetCertErrorInfo(copy, record);
+            var culture = CultureInfo.CurrentCulture;
+            try
+            {
+                // read where the day comes before the month
+                CultureInfo.CurrentCulture = new CultureInfo("en-GB");
+                Utility.SetCertErrorInfo(copy, record);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
 
             Assert.Equivalent(CertError(8), copy, strict: true);
             Assert.True(Utility.IsEquivalentCertError(CertError(8), copy));

@@ -74,9 +74,19 @@ namespace MsgServer.Tests
 
                 var stream = new MemoryStream();
                 var streamed = new StreamDataHandler(stream);
-                await Loopback.Within(Table(loopback).EnumerateWithCallbackAsync(streamed));
+                await Loopback.Within(table.EnumerateWithCallbackAsync(streamed));
                 Assert.Equal("abcdef", Encoding.UTF8.GetString(stream.ToArray()));
                 Assert.Equal(2, streamed.GetNumRows());
+                Assert.Equal(0, streamed.GetLastResult());
+
+                // the callback ends with its enumeration
+                Assert.Equal(expected, (await Loopback.Within(table.EnumerateAsync())).Select(r => r.Data));
+
+                var closed = new MemoryStream();
+                closed.Dispose();
+                var failing = new StreamDataHandler(closed);
+                await Loopback.Within(Table(loopback).EnumerateWithCallbackAsync(failing));
+                Assert.True(HRESULT.FAILED(failing.GetLastResult()));
             }
         }
 
@@ -120,6 +130,10 @@ namespace MsgServer.Tests
             {
                 dataset.Records.Add(MemoryDataset.Row("a", "1"));
                 dataset.Records.Add(MemoryDataset.Row("b", "2"));
+
+                // selecting a dataset or flags answers success where the request has an id
+                Assert.Equal(0, (await SendRaw(loopback.Client, Const.MSG_DB_DATASET, new Record(Encoding.UTF8.GetBytes(DATASET)))).Result);
+                Assert.Equal(0, (await SendRaw(loopback.Client, Const.MSG_DB_FLAGS, new Record(BitConverter.GetBytes(0u)))).Result);
 
                 var get = await SendRaw(loopback.Client, Const.MSG_DB_GET, MemoryDataset.Row("b", ""));
                 Assert.Equal(0, get.Result);

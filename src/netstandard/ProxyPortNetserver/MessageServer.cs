@@ -273,14 +273,16 @@ namespace Proxy.Mono.Transport.MsgServer
 
 				try
 				{
+					var cancel = new CancellationTokenSource();
 					var signalTask = Task.Run(() =>
 					{
-						m_Signal.Wait();
+						m_Signal.Wait(cancel.Token);
 					});
 
 					//wait a max of 30 seconds
 					if (!signalTask.Wait(30000))
 					{
+						cancel.Cancel();
 						Log.WriteWarning(0x8000UL, "RequestMessageID wait on m_Signal timed out! Looping to try again...");
 					}
 				}
@@ -330,8 +332,10 @@ namespace Proxy.Mono.Transport.MsgServer
 				try
 				{
 					//wait a max of 30 seconds
-					if (!await m_Signal.WaitAsync().TimeoutAfterDontTrow(TimeSpan.FromMilliseconds(30000)))
+					var cancel = new CancellationTokenSource();
+					if (!await m_Signal.WaitAsync(cancel.Token).TimeoutAfterDontTrow(TimeSpan.FromMilliseconds(30000)))
 					{ 
+						cancel.Cancel();
 						Log.WriteWarning(0x8000UL, "RequestMessageIDAsync wait on m_Signal timed out! Looping to try again...");
 					}
 				}
@@ -422,6 +426,9 @@ namespace Proxy.Mono.Transport.MsgServer
 			m_BeginReading.Reset();
 			m_BeginWriting.Reset();
 			m_OnServerSideOfConnection = false;
+			m_TerminateThread = false;
+			m_ConnectSucceededFired = false;
+			m_GotFirstRequestStart = false;
 
 			application = new ClientApplication(false, null, m_AutoStart, m_AutoStop, AppSpecificProcessId);
 
@@ -587,7 +594,7 @@ namespace Proxy.Mono.Transport.MsgServer
 									}
 									else
 									{
-										Log.WriteInfo(0x8000UL, "ThreadProc IGNORING reply, request slot({0}) because bIsFree=%d and pReplyTarget={1}", nRequestSlot, pRequest.m_IsFree, pReplyTarget);
+										Log.WriteInfo(0x8000UL, "ThreadProc IGNORING reply, request slot({0}) because bIsFree={1} and pReplyTarget={2}", nRequestSlot, pRequest.m_IsFree, pReplyTarget);
 										m_CountReplysIgnored++;
 									}
 								}
@@ -595,7 +602,7 @@ namespace Proxy.Mono.Transport.MsgServer
 								{
 									critlock.Unlock();
 									Log.WriteInfo(0x8000UL, "ThreadProc IGNORING reply, request slot({0}) because slot is zero", nRequestSlot);
-									m_CountReplysHandled++;
+									m_CountReplysIgnored++;
 								}
 							}
 							else
