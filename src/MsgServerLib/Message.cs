@@ -163,7 +163,7 @@ namespace Proxy.Mono.Transport.MsgServer
 
             if (sizeOfPayload < sizeOfHeader || sizeOfPayload - sizeOfHeader > int.MaxValue)
             {
-                new Logger("MsgServer").WriteError(0x8000UL, "ReadMessage invalid message size({0}).", sizeOfPayload);
+                Debug.Log.WriteError(DebugCategory.Message, "ReadMessage invalid message size({0}).", sizeOfPayload);
                 return null;
             }
 
@@ -191,7 +191,7 @@ namespace Proxy.Mono.Transport.MsgServer
                 if (lastRead == 0)
                 {
                     // We probably got EOS.
-                    new Logger("MsgServer").WriteInfo(0x8000UL, "ReadSizeInBytesAsync Got EOS.");
+                    Debug.Log.WriteInfo(DebugCategory.Message, "ReadSizeInBytesAsync Got EOS.");
                     return null;
                 }
                 sizeRead += lastRead;

@@ -70,7 +70,7 @@ namespace Proxy.Mono.Transport.MsgServer
 
 		public MessageServer(Guid? appSpecificProcessId = null)
 		{
-			Log.WriteInfo(0x8000UL, "MessageServer[0x{0:x}] constructed", GetHashCode());
+			Log.WriteInfo(DebugCategory.Message, "MessageServer[0x{0:x}] constructed", GetHashCode());
 			AppSpecificProcessId = appSpecificProcessId;
 			m_AutoStart = true;
 			m_AutoStop = true;
@@ -113,7 +113,7 @@ namespace Proxy.Mono.Transport.MsgServer
 		{
 			if (!disposed)
 			{
-				Log.WriteInfo(0x8000UL, "MessageServer[0x{0:x}] Disposed via {1}", GetHashCode(), disposing ? "Dispose" : "finalizer");
+				Log.WriteInfo(DebugCategory.Message, "MessageServer[0x{0:x}] Disposed via {1}", GetHashCode(), disposing ? "Dispose" : "finalizer");
 				disposed = true;
 			}
 		}
@@ -209,8 +209,8 @@ namespace Proxy.Mono.Transport.MsgServer
 						}
 						catch (Exception e)
 						{
-							Log.WriteError(0x8000UL, "ThreadProc Got exception: {0}", e.Message);
-							Log.WriteException(0x8000UL, e);
+							Log.WriteError(DebugCategory.Message, "ThreadProc Got exception: {0}", e.Message);
+							Log.WriteException(DebugCategory.Message, e);
 						}
 					});
 				}
@@ -250,7 +250,7 @@ namespace Proxy.Mono.Transport.MsgServer
 				{
 					if (!m_ReadyToAcceptRequests)
 					{
-						Log.WriteError(0x8000UL, "RequestMessageID refused request because ReadyToAcceptRequests=FALSE");
+						Log.WriteError(DebugCategory.Message, "RequestMessageID refused request because ReadyToAcceptRequests=FALSE");
 						return PrxNetClientDef.E_NET_TRANSPORT_NOT_CONNECTED;
 					}
 
@@ -283,12 +283,12 @@ namespace Proxy.Mono.Transport.MsgServer
 					if (!signalTask.Wait(30000))
 					{
 						cancel.Cancel();
-						Log.WriteWarning(0x8000UL, "RequestMessageID wait on m_Signal timed out! Looping to try again...");
+						Log.WriteWarning(DebugCategory.Message, "RequestMessageID wait on m_Signal timed out! Looping to try again...");
 					}
 				}
 				catch (Exception e)
 				{
-					Log.WriteError(0x8000UL, "RequestMessageID wait on m_Signal raised exception: {0}", e.Message);
+					Log.WriteError(DebugCategory.Message, "RequestMessageID wait on m_Signal raised exception: {0}", e.Message);
 				}
 			}
 
@@ -308,7 +308,7 @@ namespace Proxy.Mono.Transport.MsgServer
 				{
 					if (!m_ReadyToAcceptRequests)
 					{
-						Log.WriteError(0x8000UL, "RequestMessageIDAsync refused request because ReadyToAcceptRequests=FALSE");
+						Log.WriteError(DebugCategory.Message, "RequestMessageIDAsync refused request because ReadyToAcceptRequests=FALSE");
 						return (PrxNetClientDef.E_NET_TRANSPORT_NOT_CONNECTED, ID);
 					}
 
@@ -336,12 +336,12 @@ namespace Proxy.Mono.Transport.MsgServer
 					if (!await m_Signal.WaitAsync(cancel.Token).TimeoutAfterDontTrow(TimeSpan.FromMilliseconds(30000)))
 					{ 
 						cancel.Cancel();
-						Log.WriteWarning(0x8000UL, "RequestMessageIDAsync wait on m_Signal timed out! Looping to try again...");
+						Log.WriteWarning(DebugCategory.Message, "RequestMessageIDAsync wait on m_Signal timed out! Looping to try again...");
 					}
 				}
 				catch (Exception e)
 				{
-					Log.WriteError(0x8000UL, "RequestMessageIDAsync wait on m_Signal raised exception: {0}", e.Message);
+					Log.WriteError(DebugCategory.Message, "RequestMessageIDAsync wait on m_Signal raised exception: {0}", e.Message);
 				}
 			}
 
@@ -363,7 +363,7 @@ namespace Proxy.Mono.Transport.MsgServer
 
 		public int StopWithError(int ErrorCode)
 		{
-			Log.WriteInfo(0x8000UL, "MessageServer[0x{0:x}] StopWithError(0x{1:x})", GetHashCode(), ErrorCode);
+			Log.WriteInfo(DebugCategory.Message, "MessageServer[0x{0:x}] StopWithError(0x{1:x})", GetHashCode(), ErrorCode);
 			SendErrorCode(ErrorCode);
 			CloseData(ErrorCode);
 			OnDisconnect();
@@ -421,7 +421,7 @@ namespace Proxy.Mono.Transport.MsgServer
 			MediumType WritableStream,
 			int ReadableStreamProtocolVersion)
 		{
-			Log.WriteInfo(0x8000UL, "MessageServer[0x{0:x}] connecting to {1} on port {2}...", GetHashCode(), Station, Port);
+			Log.WriteInfo(DebugCategory.Message, "MessageServer[0x{0:x}] connecting to {1} on port {2}...", GetHashCode(), Station, Port);
 
 			m_BeginReading.Reset();
 			m_BeginWriting.Reset();
@@ -484,7 +484,7 @@ namespace Proxy.Mono.Transport.MsgServer
 
 		public int Disconnect()
 		{
-			Log.WriteInfo(0x8000UL, "MessageServer[0x{0:x}] Disconnect()", GetHashCode());
+			Log.WriteInfo(DebugCategory.Message, "MessageServer[0x{0:x}] Disconnect()", GetHashCode());
 			CloseData(PrxNetClientDef.S_OK);
 			OnDisconnect();
 			InternalDisconnect();
@@ -493,7 +493,7 @@ namespace Proxy.Mono.Transport.MsgServer
 
 		private async Task ThreadProc()
 		{
-			Log.WriteInfo(0x8000UL, "MessageServer[0x{0:x}] ThreadProc starting...", GetHashCode());
+			Log.WriteInfo(DebugCategory.Message, "MessageServer[0x{0:x}] ThreadProc starting...", GetHashCode());
 
 			if (m_TerminateThread)
 				return;
@@ -510,7 +510,7 @@ namespace Proxy.Mono.Transport.MsgServer
 
 			if (HRESULT.SUCCEEDED(m_ConnectionResult))
 			{
-				Log.WriteInfo(0x8000UL, "ThreadProc entering loop to process requests...");
+				Log.WriteInfo(DebugCategory.Message, "ThreadProc entering loop to process requests...");
 
 				Message message = null;
 				int hrMessage = PrxNetClientDef.S_OK;
@@ -528,7 +528,7 @@ namespace Proxy.Mono.Transport.MsgServer
 
 						if (HRESULT.FAILED(hrMessage))
 						{
-							Log.WriteInfo(0x8000UL, "ThreadProc Terminating thread.");
+							Log.WriteInfo(DebugCategory.Message, "ThreadProc Terminating thread.");
 							m_ReadyToAcceptRequests = false;
 							m_TerminateThread = true;
 						}
@@ -556,15 +556,15 @@ namespace Proxy.Mono.Transport.MsgServer
 
 									if (pRequest.m_IsFree)
 									{
-										Log.WriteError(0x8000UL, "ThreadProc error processing message result, request slot({0}) IS MARKED FREE", nRequestSlot);
+										Log.WriteError(DebugCategory.Message, "ThreadProc error processing message result, request slot({0}) IS MARKED FREE", nRequestSlot);
 									}
 									else if (pReplyTarget == null)
 									{
-										Log.WriteError(0x8000UL, "ThreadProc error processing message result, request slot({0}) NO REPLY TARGET", nRequestSlot);
+										Log.WriteError(DebugCategory.Message, "ThreadProc error processing message result, request slot({0}) NO REPLY TARGET", nRequestSlot);
 									}
 									else
 									{
-										Log.WriteDebug(0x8000UL, "ThreadProc processing message result, request slot({0})", nRequestSlot);
+										Log.WriteDebug(DebugCategory.Message, "ThreadProc processing message result, request slot({0})", nRequestSlot);
 									}
 
 									/* We MUST unlock the critical section first here
@@ -579,13 +579,13 @@ namespace Proxy.Mono.Transport.MsgServer
 										var hr = pReplyTarget.Reply(message);
 										if (HRESULT.FAILED(hr))
 										{
-											Log.WriteError(0x8000UL, "ThreadProc error processing message reply, request slot({0}), error(0x{1:X})", nRequestSlot, hr);
+											Log.WriteError(DebugCategory.Message, "ThreadProc error processing message reply, request slot({0}), error(0x{1:X})", nRequestSlot, hr);
 										}
 										if (message.Type == PrxNetClientDef.ASMSG_RESULT)
 										{
 											m_CriticalSection.Lock(() =>
 											{
-												Log.WriteDebug(0x8000UL, "ThreadProc freeing reply, request slot({0})", nRequestSlot);
+												Log.WriteDebug(DebugCategory.Message, "ThreadProc freeing reply, request slot({0})", nRequestSlot);
 												pRequest.m_ReplyTarget = null;
 												FreeRequest(nRequestSlot);
 												m_Signal.Set();
@@ -594,14 +594,14 @@ namespace Proxy.Mono.Transport.MsgServer
 									}
 									else
 									{
-										Log.WriteInfo(0x8000UL, "ThreadProc IGNORING reply, request slot({0}) because bIsFree={1} and pReplyTarget={2}", nRequestSlot, pRequest.m_IsFree, pReplyTarget);
+										Log.WriteInfo(DebugCategory.Message, "ThreadProc IGNORING reply, request slot({0}) because bIsFree={1} and pReplyTarget={2}", nRequestSlot, pRequest.m_IsFree, pReplyTarget);
 										m_CountReplysIgnored++;
 									}
 								}
 								else
 								{
 									critlock.Unlock();
-									Log.WriteInfo(0x8000UL, "ThreadProc IGNORING reply, request slot({0}) because slot is zero", nRequestSlot);
+									Log.WriteInfo(DebugCategory.Message, "ThreadProc IGNORING reply, request slot({0}) because slot is zero", nRequestSlot);
 									m_CountReplysIgnored++;
 								}
 							}
@@ -624,7 +624,7 @@ namespace Proxy.Mono.Transport.MsgServer
 								}
 								else
 								{
-									Log.WriteError(0x8000UL, "ThreadProc no request target for issuing request!");
+									Log.WriteError(DebugCategory.Message, "ThreadProc no request target for issuing request!");
 									m_CountRequestsIgnored++;
 								}
 
@@ -640,24 +640,24 @@ namespace Proxy.Mono.Transport.MsgServer
 									var hr = pRequestTo.Request(message, pReplyTo);
 									if (HRESULT.FAILED(hr))
 									{
-										Log.WriteError(0x8000UL, "ThreadProc error processing message request, error(0x{0:X})", hr);
+										Log.WriteError(DebugCategory.Message, "ThreadProc error processing message request, error(0x{0:X})", hr);
 									}
 								}
 							}
 
-							Log.WriteDebug(0x8000UL, "ThreadProc message processing complete");
+							Log.WriteDebug(DebugCategory.Message, "ThreadProc message processing complete");
 							message = null;
 						}
 					}
 				}
 				catch (Exception e)
 				{
-					Log.WriteInfo(0x8000UL, "MessageServer[0x{0:x}] Thread caught exception!", GetHashCode());
-					Log.WriteException(0x8000UL, e);
+					Log.WriteInfo(DebugCategory.Message, "MessageServer[0x{0:x}] Thread caught exception!", GetHashCode());
+					Log.WriteException(DebugCategory.Message, e);
 				}
 				finally
 				{
-					Log.WriteInfo(0x8000UL, "MessageServer[0x{0:x}] Thread exited loop, cleaning up!", GetHashCode());
+					Log.WriteInfo(DebugCategory.Message, "MessageServer[0x{0:x}] Thread exited loop, cleaning up!", GetHashCode());
 
 					SignalAllRequests();
 
@@ -682,21 +682,21 @@ namespace Proxy.Mono.Transport.MsgServer
 			}
 			catch (Exception e)
 			{
-				Log.WriteException(0x8000UL, e);
+				Log.WriteException(DebugCategory.Message, e);
 
 				if (m_Restart)
 				{
-					Log.WriteInfo(0x8000UL, "GetMessage: Restart is set, waiting for OnAppBeginReading");
+					Log.WriteInfo(DebugCategory.Message, "GetMessage: Restart is set, waiting for OnAppBeginReading");
 
 					m_Restart = false;
 					m_BeginReading.Wait();
 
-					Log.WriteInfo(0x8000UL, "GetMessage: Restarting");
+					Log.WriteInfo(DebugCategory.Message, "GetMessage: Restarting");
 					hr = 1;
 				}
 				else
 				{
-					Log.WriteInfo(0x8000UL, "GetMessage: Returning error");
+					Log.WriteInfo(DebugCategory.Message, "GetMessage: Returning error");
 					hr = PrxNetClientDef.E_NETSESSION_PEER_DISCONNECT;
 				}
 			}
@@ -715,22 +715,22 @@ namespace Proxy.Mono.Transport.MsgServer
 			}
 			catch (Exception e)
 			{
-				Log.WriteException(0x8000UL, e);
+				Log.WriteException(DebugCategory.Message, e);
 			}
 				
 			if (m_Restart)
 			{
-				Log.WriteInfo(0x8000UL, "GetMessageAsync: Restart is set, waiting for OnAppBeginReading()");
+				Log.WriteInfo(DebugCategory.Message, "GetMessageAsync: Restart is set, waiting for OnAppBeginReading()");
 
 				m_Restart = false;
 				await m_BeginReading.WaitAsync();
 
-				Log.WriteInfo(0x8000UL, "GetMessageAsync: Restarting");
+				Log.WriteInfo(DebugCategory.Message, "GetMessageAsync: Restarting");
 				
 				return (1, null);
 			}
 			
-			Log.WriteError(0x8000UL, "GetMessageAsync: Returning error E_NETSESSION_PEER_DISCONNECT");
+			Log.WriteError(DebugCategory.Message, "GetMessageAsync: Returning error E_NETSESSION_PEER_DISCONNECT");
 			return (PrxNetClientDef.E_NETSESSION_PEER_DISCONNECT, null);
 		}
 
@@ -845,11 +845,11 @@ namespace Proxy.Mono.Transport.MsgServer
 
 		private void OnAppRequestStart(object sender, EventArgs e)
 		{
-			Log.WriteDebug(0x8000UL, "OnAppRequestStart");
+			Log.WriteDebug(DebugCategory.Message, "OnAppRequestStart");
 
 			if (m_GotFirstRequestStart && !m_TerminateThread)
 			{
-				Log.WriteDebug(0x8000UL, "OnAppRequestStart setting m_Restart and resetting m_BeginReading");
+				Log.WriteDebug(DebugCategory.Message, "OnAppRequestStart setting m_Restart and resetting m_BeginReading");
 
 				m_Restart = true;
 
@@ -879,29 +879,29 @@ namespace Proxy.Mono.Transport.MsgServer
 
 		private void OnAppRestrictRights(object sender, WireProtocolRestrictRights e)
 		{
-			Log.WriteDebug(0x8000UL, "OnAppRestrictRights rights mask {0}", e.RightsMask);
+			Log.WriteDebug(DebugCategory.Message, "OnAppRestrictRights rights mask {0}", e.RightsMask);
 			RightsMask = e.RightsMask;
 		}
 
 		private void OnAppMediumStart(object sender, EventArgs e)
 		{
-			Log.WriteDebug(0x8000UL, "OnAppMediumStart");
+			Log.WriteDebug(DebugCategory.Message, "OnAppMediumStart");
 		}
 
 		private void OnAppBeginReading(object sender, EventArgs e)
 		{
-			Log.WriteDebug(0x8000UL, "OnAppBeginReading called.");
+			Log.WriteDebug(DebugCategory.Message, "OnAppBeginReading called.");
 			incomingStream = application.IncomingStream;
 			outgoingStream = application.OutgoingStream;
 
-			Log.WriteDebug(0x8000UL, "OnAppBeginReading setting m_BeginReading");
+			Log.WriteDebug(DebugCategory.Message, "OnAppBeginReading setting m_BeginReading");
 			m_BeginReading.Set();
 			m_BeginWriting.Set();
 		}
 
 		private void OnAppRequestStop(object sender, EventArgs e)
 		{
-			Log.WriteDebug(0x8000UL, "OnAppRequestStop");
+			Log.WriteDebug(DebugCategory.Message, "OnAppRequestStop");
 
 			m_ReadyToAcceptRequests = false;
 			OnRequestStop();
@@ -1008,7 +1008,7 @@ namespace Proxy.Mono.Transport.MsgServer
 		{
 			SimpleLock critlock = new SimpleLock(ref m_CriticalSection, true);
 
-			Log.WriteInfo(0x8000UL, "SignalAllRequests");
+			Log.WriteInfo(DebugCategory.Message, "SignalAllRequests");
 
 			Message message = new Message(0, PrxNetClientDef.ASMSG_ERR_DISCONNECT, null);
 
@@ -1020,7 +1020,7 @@ namespace Proxy.Mono.Transport.MsgServer
 				{
 					//  Note that we MUST copy the pReplyTarget reference here, because 
 					//  pRequest.m_ReplyTarget will be reset by the Reply callback.
-					Log.WriteDebug(0x8000UL, "SignalAllRequests replying with disconnect, request slot({0})", nRequestSlot);
+					Log.WriteDebug(DebugCategory.Message, "SignalAllRequests replying with disconnect, request slot({0})", nRequestSlot);
 					var pReplyTarget = pRequest.m_ReplyTarget;
 					critlock.Unlock();
 					pReplyTarget.Reply(message);
@@ -1045,7 +1045,7 @@ namespace Proxy.Mono.Transport.MsgServer
 				m_nFreeRequest = m_Requests[nRequestSlot].m_Next;
 				m_Requests[nRequestSlot].m_Next = -1;
 			}
-			Log.WriteDebug(0x8000UL, "GetRequest returns {0}", nRequestSlot);
+			Log.WriteDebug(DebugCategory.Message, "GetRequest returns {0}", nRequestSlot);
 			return nRequestSlot;
 		}
 
@@ -1053,7 +1053,7 @@ namespace Proxy.Mono.Transport.MsgServer
 		{
 			if (i == 0 || m_Requests[i].m_IsFree || m_Requests[i].m_ReplyTarget != null)
 			{
-				Log.WriteWarning(0x8000UL, "FreeRequest called in ERROR: i={0}, IsFree={1}, ReplyTarget={2}, OwnerThreadId={3}",
+				Log.WriteWarning(DebugCategory.Message, "FreeRequest called in ERROR: i={0}, IsFree={1}, ReplyTarget={2}, OwnerThreadId={3}",
 					i,
 					m_Requests[i].m_IsFree,
 					m_Requests[i].m_ReplyTarget == null ? "null" : m_Requests[i].m_ReplyTarget.ToString(),
@@ -1179,7 +1179,7 @@ namespace Proxy.Mono.Transport.MsgServer
 			else
 				opcodestring = $" = @@UNKNOWN!";
 
-			Log.WriteInfo(0x8000UL, "{0} slot({1}), id(0x{2:X4}), type(0x{3,8:X8}), size({4}){5}", prefix, (message.ID & m_nMask), message.ID, message.Type, message.Size, opcodestring);
+			Log.WriteInfo(DebugCategory.Message, "{0} slot({1}), id(0x{2:X4}), type(0x{3,8:X8}), size({4}){5}", prefix, (message.ID & m_nMask), message.ID, message.Type, message.Size, opcodestring);
 
 			message.Reader.BaseStream.Seek(0, SeekOrigin.Begin);
 		}

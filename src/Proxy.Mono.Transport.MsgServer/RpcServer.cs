@@ -4,7 +4,7 @@ namespace Proxy.Mono.Transport.MsgServer
 	//=====================================================================
 	public class RpcServer : IMsgSrvRequestTarget
 	{
-		private const ulong LogCategory = 0x20000;
+		private const ulong LogCategory = Proxy.Mono.Utility.PrxLog.DebugCategory.RPC;
 		private const int E_NOTIMPL = unchecked((int)0x80004001);
 		private const uint SLOT_COMMAND_REPLY = 0x8000;
 
