@@ -31,11 +31,11 @@ namespace Proxy.Mono.Transport.MsgServer
             Record data = null;
             Record response;
             uint nId = request.ID;
-            const int S_OK = unchecked((int)0);
+            const int S_OK = 0;
             int result = unchecked((int)0x8A0F0204); // DBR_E_UNKNOWN
 
             switch (request.Type) {
-                case 0x10001: // MSG_DB_DATASET
+                case Const.MSG_DB_DATASET:
                     if (request.Size > 0) { // dataset name with "database\table" format
                         m_sDataset = Encoding.UTF8.GetString(request.Data, 0, request.Data.Length);
                         string[] arr = m_sDataset.Split('\\');
@@ -56,15 +56,15 @@ namespace Proxy.Mono.Transport.MsgServer
                     Log.WriteInfo(0x10000UL, "Request() MSG_DB_DATASET database({0}) table({1})", m_sDatabase, m_sTable);
                     result = S_OK;
                     break;
-                case 0x10000: // MSG_DB_QUERY
-                case 0x10009: // MSG_DB_QUERYEX, query database with specified criteria
+                case Const.MSG_DB_QUERY:
+                case Const.MSG_DB_QUERYEX: // query database with specified criteria
                     Log.WriteInfo(0x10000UL, "Request() MSG_DB_QUERY, database({0}) table({1})", m_sDatabase, m_sTable);
                     dataset = m_DbDirectory.CreateDataset(m_sDatabase, m_sTable, replyTarget);
                     if (dataset == null) {
                        result = unchecked((int)0x8A0F0101); // DBR_E_NOSUCHDATASET
                        break;
                     }
-                    if (request.Type == 0x10009) {
+                    if (request.Type == Const.MSG_DB_QUERYEX) {
                         data = new Record(request.Data);
                         Log.WriteInfo(0x10000UL, "Request() MSG_DB_QUERYEX, param length({0})", data.Data.Length);
                     }
@@ -81,7 +81,7 @@ namespace Proxy.Mono.Transport.MsgServer
                         {
                             if (data != null)
                             {
-                                ret = replyTarget.Reply(new Message(nId, 0x18000u, data.Data));
+                                ret = replyTarget.Reply(new Message(nId, Const.MSG_DB_ROW, data.Data));
                                 if (HRESULT.FAILED(ret))
                                 {
                                     break;
@@ -92,12 +92,12 @@ namespace Proxy.Mono.Transport.MsgServer
                     dataset.EnumEnd();
                     result = S_OK;
                     break;
-                case 0x10002: // MSG_DB_FLAGS
+                case Const.MSG_DB_FLAGS:
                     m_nFlags = request.Reader.ReadUInt32();
                     Log.WriteInfo("Request() MSG_DB_FLAGS, flags({0:X})", m_nFlags);
                     result = S_OK;
                     break;
-                case 0x10003: // MSG_DB_SET
+                case Const.MSG_DB_SET:
                     // Set record in database
                     Log.WriteInfo(0x10000UL, "Request() MSG_DB_SET, database({0}) table({1})", m_sDatabase, m_sTable);
                     dataset = m_DbDirectory.CreateDataset(m_sDatabase, m_sTable, replyTarget);
@@ -109,7 +109,7 @@ namespace Proxy.Mono.Transport.MsgServer
                     ret = dataset.SetRecord(m_nFlags, data);
                     result = (HRESULT.FAILED(ret) ? ret : S_OK);
                     break;
-                case 0x10006: // MSG_DB_SET_GET
+                case Const.MSG_DB_SET_GET:
                     // Set record in database, get record back
                     Log.WriteInfo("Request() MSG_DB_SET_GET, database({0}) table({1})", m_sDatabase, m_sTable);
                     dataset = m_DbDirectory.CreateDataset(m_sDatabase, m_sTable, replyTarget);
@@ -124,11 +124,11 @@ namespace Proxy.Mono.Transport.MsgServer
                         result = ret;
                         break;
                     }
-                    ret = replyTarget.Reply(new Message(nId, 0x18000u, response?.Data));
+                    ret = replyTarget.Reply(new Message(nId, Const.MSG_DB_ROW, response?.Data));
                     result = (HRESULT.FAILED(ret) ? ret : S_OK);
                     break;
-                case 0x10005:
-                case 0x10008: // MSG_DB_DELETE
+                case Const.MSG_DB_DELETE:
+                case Const.MSG_DB_DELETEEX:
                     // Delete record in database
                     Log.WriteInfo(0x10000UL, "Request() MSG_DB_DELETE(flags {0:X}), database({1}) table({2})", m_nFlags, m_sDatabase, m_sTable);
                     dataset = m_DbDirectory.CreateDataset(m_sDatabase, m_sTable, replyTarget);
@@ -140,7 +140,7 @@ namespace Proxy.Mono.Transport.MsgServer
                     ret = dataset.DeleteRecord(m_nFlags, data);
                     result = (HRESULT.FAILED(ret) ? ret : S_OK);
                     break;
-                case 0x10004: // MSG_DB_GET
+                case Const.MSG_DB_GET:
                     // Get record from database by specified key
                     Log.WriteInfo(0x10000UL, "Request() MSG_DB_GET, database({0}) table({1})", m_sDatabase, m_sTable);
                     dataset = m_DbDirectory.CreateDataset(m_sDatabase, m_sTable, replyTarget);
@@ -155,10 +155,10 @@ namespace Proxy.Mono.Transport.MsgServer
                         result = ret;
                         break;
                     }
-                    ret = replyTarget.Reply(new Message(nId, 0x18000u, response.Data));
+                    ret = replyTarget.Reply(new Message(nId, Const.MSG_DB_ROW, response.Data));
                     result = (HRESULT.FAILED(ret) ? ret : S_OK);
                     break;
-                case 0x10007: // MSG_DB_NOTIFICATION
+                case Const.MSG_DB_NOTIFICATION:
                     // Enable record notification
                     Log.WriteInfo(0x10000UL, "Request() MSG_DB_NOTIFICATION, database({0}) table({1})", m_sDatabase, m_sTable);
                     dataset = m_DbDirectory.CreateDataset(m_sDatabase, m_sTable, replyTarget);
@@ -172,7 +172,7 @@ namespace Proxy.Mono.Transport.MsgServer
                     if (data.GetField((uint)NotificationSchemaID.SCHEMA_NOTIFICATION_BITFLAGS, out uBitFlags) &&
                         data.GetField((uint)NotificationSchemaID.SCHEMA_NOTIFICATION_KEY, out szSchemaKey)) {
 
-                        ret = dataset.EnableNotification(0x10u & m_nFlags, uBitFlags, data);
+                        ret = dataset.EnableNotification(Const.DS_ENABLED & m_nFlags, uBitFlags, data);
                         result = (HRESULT.FAILED(ret) ? ret : S_OK);
                     } else {
                         result = unchecked((int)0x8A0F0205);
@@ -193,8 +193,7 @@ namespace Proxy.Mono.Transport.MsgServer
                 {
                     Log.WriteError(0x10000UL, "Request() failed, result code({0:X})", result);
                 }
-                Message response2 = new Message(nId, 0x8000u, BitConverter.GetBytes(result));
-                replyTarget.Reply(response2);
+                replyTarget.Reply(new Message(nId, Const.MSG_RESULT, BitConverter.GetBytes(result)));
             }
             
             return 0;

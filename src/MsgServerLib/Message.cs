@@ -47,7 +47,7 @@ namespace Proxy.Mono.Transport.MsgServer
                 m_nVersion = reader.ReadUInt16();
                 reader.ReadUInt16(); // read reserved
                 uint sizeOfPayload = reader.ReadUInt32();
-                uint sizeOfHeader = 16; // sizeof(Message::HEADER_V2)
+                uint sizeOfHeader = Const.SIZEOF_MSG_HEADER_2;
                 m_nID = reader.ReadUInt16();
                 reader.ReadUInt16(); // read reserved
                 m_nType = reader.ReadUInt32();
@@ -56,7 +56,7 @@ namespace Proxy.Mono.Transport.MsgServer
             else
             {
                 uint sizeOfPayload = reader.ReadUInt16();
-                uint sizeOfHeader = 8; // sizeof(Message::HEADER_V1)
+                uint sizeOfHeader = Const.SIZEOF_MSG_HEADER;
                 m_nID = reader.ReadUInt16();
                 m_nType = reader.ReadUInt32();
                 m_pData = ReadPayload(reader, sizeOfPayload, sizeOfHeader);
@@ -118,7 +118,7 @@ namespace Proxy.Mono.Transport.MsgServer
                     return null;
                 }
                 sizeOfPayload = BitConverter.ToUInt32(buf, 0);
-                sizeOfHeader = 16; // V2 header is 16 bytes.
+                sizeOfHeader = Const.SIZEOF_MSG_HEADER_2;
                 buf = await ReadSizeInBytesAsync(stream, 2);
                 if (buf == null)
                 {
@@ -146,7 +146,7 @@ namespace Proxy.Mono.Transport.MsgServer
                     return null;
                 }
                 sizeOfPayload = BitConverter.ToUInt16(buf, 0);
-                sizeOfHeader = 8;
+                sizeOfHeader = Const.SIZEOF_MSG_HEADER;
                 buf = await ReadSizeInBytesAsync(stream, 2);
                 if (buf == null)
                 {
@@ -217,7 +217,7 @@ namespace Proxy.Mono.Transport.MsgServer
         {
             m_bUseV2Header = useV2Header;
 
-            uint sizeOfMessage = useV2Header ? Size + 16U : Size + 8U;
+            uint sizeOfMessage = useV2Header ? Size + Const.SIZEOF_MSG_HEADER_2 : Size + Const.SIZEOF_MSG_HEADER;
             using (MemoryStream memoryStream = new MemoryStream((int)sizeOfMessage))
             {
                 using (BinaryWriter writer = new BinaryWriter(memoryStream))
@@ -287,7 +287,7 @@ namespace Proxy.Mono.Transport.MsgServer
         {
             get
             {
-                return (m_nType & 0x00008000) != 0;
+                return (m_nType & Const.MSG_RESULT) != 0;
             }
         }
 

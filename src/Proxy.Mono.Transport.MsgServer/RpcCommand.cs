@@ -23,10 +23,10 @@ namespace Proxy.Mono.Transport.MsgServer
 		//============================================================================
 		public RpcCommand(uint function)
 		{  
-			version_ = 1;
-			minVersion_ = 1;
+			version_ = (ushort)Const.RPC_VERSION;
+			minVersion_ = (ushort)Const.RPC_MIN_VERSION;
 			function_ = function;
-			fmtOffset_ = 16;
+			fmtOffset_ = Const.SIZEOF_RPC_HEADER;
 			dataOffset_ = 0;
 			data_ = new byte[0];
 			fmt_ = new byte[1];
@@ -119,7 +119,7 @@ namespace Proxy.Mono.Transport.MsgServer
 		//============================================================================
 		public void Package(Message message)
 		{
-			message.SetMessage(Message.MakeSlotCommand(2,function_),GetBytes());
+			message.SetMessage(Message.MakeSlotCommand(Const.MSG_SLOT_RPC,function_),GetBytes());
 		}
 		//=========================================================================
 		private void AddParamChar(byte fmtchar)
@@ -173,10 +173,10 @@ namespace Proxy.Mono.Transport.MsgServer
 		{
 			AddParamChar((byte)FormattedData.Taco.DataTypeConst.TacoRecord);
 			byte[] tmp = BitConverter.GetBytes((UInt16)3);
-			byte[] tmp1 = BitConverter.GetBytes((uint)14);
+			byte[] tmp1 = BitConverter.GetBytes(Const.SIZEOF_RPC_ARRAY_HEADER);
 			byte[] tmp2 = BitConverter.GetBytes((uint)0);
 			byte[] tmp3 = BitConverter.GetBytes((uint)(rec.Data.Length - 1));
-			byte[] newdata = new byte[data_.Length + 14 + rec.Data.Length];
+			byte[] newdata = new byte[data_.Length + Const.SIZEOF_RPC_ARRAY_HEADER + rec.Data.Length];
 			data_.CopyTo(newdata,0);
 			tmp.CopyTo(newdata,data_.Length);
 			tmp1.CopyTo(newdata,data_.Length+tmp.Length);

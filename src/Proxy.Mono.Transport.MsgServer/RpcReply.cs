@@ -19,14 +19,14 @@ namespace Proxy.Mono.Transport.MsgServer
 		public RpcReply()
 		{
 			result_ = 0;
-			dataOffset_ = 8;
+			dataOffset_ = Const.SIZEOF_RPC_REPLY_HEADER;
 			data_ = new byte[0];
 		}
 		//============================================================================
 		public RpcReply(int Result)
 		{
 			result_ = (uint)Result;
-			dataOffset_ = 8;
+			dataOffset_ = Const.SIZEOF_RPC_REPLY_HEADER;
 			data_ = new byte[0];
 		}
 		//============================================================================
@@ -96,7 +96,7 @@ namespace Proxy.Mono.Transport.MsgServer
 		//============================================================================
 		public void Package(Message message)
 		{
-			message.SetMessage(32768u,GetBytes());
+			message.SetMessage(Const.MSG_RESULT,GetBytes());
 		}                                                                                          
 		//=========================================================================
 		public void AddReplyParam(string str)

@@ -6,7 +6,7 @@ namespace Proxy.Mono.Transport.MsgServer
 	{
 		private const ulong LogCategory = Proxy.Mono.Utility.PrxLog.DebugCategory.RPC;
 		private const int E_NOTIMPL = unchecked((int)0x80004001);
-		private const uint SLOT_COMMAND_REPLY = 0x8000;
+		private const uint SLOT_COMMAND_REPLY = Const.MSG_RESULT;
 
 		private RpcDirectory m_RpcDirectory;
 		private Proxy.Mono.Utility.PrxLog.InstanceLogger instanceLogger;
