@@ -72,7 +72,7 @@ namespace Proxy.Mono.Transport.MsgServer
 
         protected virtual MessageServer CreateMessageServer()
         {
-            return new MessageServer(default(Guid?));
+            return new MessageServer();
         }
 
         private void Instance_NewMsgServerConnection(string id, ClientApplication newapp)

@@ -79,8 +79,8 @@ namespace Proxy.Mono.Transport.MsgServer
             record = new Record();
             record.AddField(0, m_fields[m_current].name);
             record.AddField(1, (int)m_fields[m_current].type);
-            record.AddField(2, (uint)m_fields[m_current].key);
-            record.AddField(3, (uint)m_fields[m_current].maxSize);
+            record.AddField(2, m_fields[m_current].key);
+            record.AddField(3, m_fields[m_current].maxSize);
             return 0;
         }
 

@@ -521,10 +521,7 @@ namespace Proxy.Mono.Transport.MsgServer
 					{
 						SimpleLock critlock = new SimpleLock(ref m_CriticalSection, false);
 
-						var (task, msg) = await GetMessageAsync();
-						
-						hrMessage = task;
-						message = msg;
+						(hrMessage, message) = await GetMessageAsync();
 
 						if (HRESULT.FAILED(hrMessage))
 						{
@@ -552,7 +549,7 @@ namespace Proxy.Mono.Transport.MsgServer
 								if (nRequestSlot != 0)
 								{
 									var pRequest = m_Requests[nRequestSlot];
-									var pReplyTarget = (IMsgSrvReplyTarget)pRequest.m_ReplyTarget;
+									var pReplyTarget = pRequest.m_ReplyTarget;
 
 									if (pRequest.m_IsFree)
 									{

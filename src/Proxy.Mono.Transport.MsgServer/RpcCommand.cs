@@ -107,11 +107,11 @@ namespace Proxy.Mono.Transport.MsgServer
 			dataOffset_ = (uint)fmt_.Length + fmtOffset_;
 			byte[] ret = new byte[data_.Length + dataOffset_];
 			BinaryWriter buffer = new BinaryWriter(new MemoryStream(ret));
-			buffer.Write((ushort)version_);         
-			buffer.Write((ushort)minVersion_);      
-			buffer.Write((uint)function_);          
-			buffer.Write((uint)fmtOffset_);         
-			buffer.Write((uint)dataOffset_);        
+			buffer.Write(version_);
+			buffer.Write(minVersion_);
+			buffer.Write(function_);
+			buffer.Write(fmtOffset_);
+			buffer.Write(dataOffset_);
 			fmt_.CopyTo(ret, fmtOffset_);
 			data_.CopyTo(ret, dataOffset_);          
 			return ret;

@@ -88,8 +88,8 @@ namespace Proxy.Mono.Transport.MsgServer
 		{
 			byte[] ret = new byte[data_.Length + dataOffset_];
 			BinaryWriter buffer = new BinaryWriter(new MemoryStream(ret));
-			buffer.Write((uint)result_);            
-			buffer.Write((uint)dataOffset_);        
+			buffer.Write(result_);
+			buffer.Write(dataOffset_);
 			data_.CopyTo(ret, dataOffset_);
 			return ret;
 		}                                
