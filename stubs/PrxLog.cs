@@ -11,10 +11,6 @@ namespace Proxy.Mono.Utility.PrxLog
         public const ulong RPC = 0x20000;
     }
 
-    public static class Debug
-    {
-    }
-
     public class Logger
     {
         public Logger(string name)

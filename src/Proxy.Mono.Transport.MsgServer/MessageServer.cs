@@ -10,7 +10,6 @@ using Proxy.Mono.Transport.Security;
 using Proxy.Mono.Utility.PrxCom;
 using Proxy.Mono.Remoting;
 using Proxy.Mono.Utility.PrxLog;
-using static Proxy.Mono.Utility.PrxLog.Debug;
 using Nito.AsyncEx;
 using ErrorEventArgs = Proxy.Mono.Transport.PrxNetClient.ErrorEventArgs;
 
