@@ -70,7 +70,7 @@ namespace Proxy.Mono.Transport.MsgServer
         }
 
         //  Store a value in the table
-        //  dwFlags is zero or more of MSGDB_CREATE, MSGDB_UPDATE, MSGDB_ENTIRE, or MSGDB_NOALLHOSTS added together
+        //  flags is zero or more of DS_CREATE, DS_UPDATE, DS_ENTIRE, or DS_NOALLHOSTS added together
         //  record is a record to store - if a record in the database already has the same key, it will be replaced
         //  returns zero if operation is successful
         public async Task<int> SetRecordAsync(UInt32 flags, Record record)

@@ -4,10 +4,6 @@ using Proxy.Mono.Utility.PrxLog;
 
 namespace Proxy.Mono.Transport.MsgServer
 {
-    /// <summary>
-    /// Base class for database call back object allows for database queries for large amounts of data
-    /// This object allows for the ability to stream the results of the query instead of building the entire returned data set
-    /// </summary>
     public class TableCBEventArgs : EventArgs
     {
         public int nbytes_;
@@ -20,7 +16,10 @@ namespace Proxy.Mono.Transport.MsgServer
         }
     }
 
-
+    /// <summary>
+    /// Base class for database call back object allows for database queries for large amounts of data
+    /// This object allows for the ability to stream the results of the query instead of building the entire returned data set
+    /// </summary>
     public abstract class TableCB
     {
 

@@ -21,17 +21,17 @@ namespace Proxy.Mono.Transport.MsgServer
         /// <summary>
         /// Register a dataset by name, factory and schema
         /// </summary>
-        /// <param name="d">dataset's name</param>
-        /// <param name="f">dataset's factory instance</param>
-        /// <param name="s">dataset's schema fields array instance</param>
-        public int RegisterDataset(string d, DatasetFactory f, SchemaField[] s)
+        /// <param name="dataset">dataset's name</param>
+        /// <param name="factory">dataset's factory instance</param>
+        /// <param name="fields">dataset's schema fields array instance</param>
+        public int RegisterDataset(string dataset, DatasetFactory factory, SchemaField[] fields)
         {
-            if (m_DatasetFactories.ContainsKey(d))
+            if (m_DatasetFactories.ContainsKey(dataset))
             {
-                m_DatasetFactories.Remove(d);
+                m_DatasetFactories.Remove(dataset);
             }
-            m_DatasetFactories.Add(d, f);
-            RegisterSchema(d, s);
+            m_DatasetFactories.Add(dataset, factory);
+            RegisterSchema(dataset, fields);
             return 0;
         }
 

@@ -11,11 +11,11 @@ namespace Proxy.Mono.Transport.MsgServer
         public char type;
         public uint key;
         public uint maxSize;
-        public SchemaField(string s, char t, uint k)
+        public SchemaField(string name, char type, uint key)
         {
-            name = s;
-            type = t;
-            key = k;
+            this.name = name;
+            this.type = type;
+            this.key = key;
             maxSize = 0;
         }
     }
