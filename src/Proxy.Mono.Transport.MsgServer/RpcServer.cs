@@ -18,7 +18,7 @@ namespace Proxy.Mono.Transport.MsgServer
 
 		public int Request(Message request, IMsgSrvReplyTarget replyTarget)
 		{
-			if(request.OpCode == 0)
+			if(request.OpCode == Const.MSG_RPC_CMD_INVOKE)
 			{
 				IMsgSrvRequestTarget server = m_RpcDirectory.GetServer(request.TargetSlot);
 				if(server != null)
